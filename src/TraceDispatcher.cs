@@ -113,14 +113,14 @@ namespace ZensaRia {
         private void Dispose(bool disposing) {
             if ( !_disposed ) {
                 if ( disposing ) {
-                    if ( (--_refsCount) <= 0 ) {
-                        lock ( sync ) {
+                    lock ( sync ) {
+                        if ( (--_refsCount) <= 0 ) {
                             Terminate();
                             System.Windows.Forms.Application.ApplicationExit -= new EventHandler(Application_ApplicationExit);
                             _disposed = true;
                             _instance = null;
+                            GC.SuppressFinalize(this);
                         }
-                        GC.SuppressFinalize(this);
                     }
                 }
                 else {
