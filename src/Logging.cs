@@ -30,14 +30,17 @@ namespace ZensaRia {
                 // "play.log". The unescaped '.' in the pattern matches any character, so a
                 // separator need not be an underscore.
                 value = ExcludeDate(value);
-                // Only a real change of base closes the open stream and mutex.
-                if ( baseFile != value ) {
-                    Clear();
+                // Taken so that the dispatcher thread never writes to a stream closed here.
+                lock ( _reportList ) {
+                    // Only a real change of base closes the open stream and mutex.
+                    if ( baseFile != value ) {
+                        Clear();
+                    }
+                    baseFile = value;
+                    // Opens today's file at once, with noException false, so an open error is
+                    // thrown from this setter.
+                    if ( Enable ) CreateLogName(DateTime.Now.Date, false);
                 }
-                baseFile = value;
-                // Opens today's file at once, with noException false, so an open error is thrown
-                // from this setter.
-                if ( Enable ) CreateLogName(DateTime.Now.Date, false);
             }
         }
 
@@ -123,13 +126,12 @@ namespace ZensaRia {
                     // earlier failure goes out with the next call.
                     while ( _reportList.Count > 0 ) {
                         if ( disposed ) return;
-                        // No wait on the first pass. A report that failed stays at index 0 and is
-                        // retried every 100 ms.
+                        // No wait on the first pass.
                         Thread.Sleep(sleepTime);
                         sleepTime = 100;
-                        // If the file cannot be opened, the pending reports stay in the list for
-                        // the next call.
-                        if ( !CreateLogName(t, true) ) return;
+                        // Each report goes to the file of its own date. If the file cannot be
+                        // opened, the pending reports stay in the list for the next call.
+                        if ( !CreateLogName(_reportList[0]._time, true) ) return;
                         fileLock.WaitOne();
                         try {
                             Report rep = _reportList[0];
@@ -145,6 +147,8 @@ namespace ZensaRia {
                             _reportList.RemoveAt(0);
                         }
                         catch {
+                            // A failed report stays at index 0 for the next call.
+                            return;
                         }
                         finally {
                             fileLock.ReleaseMutex();
@@ -166,7 +170,7 @@ namespace ZensaRia {
             /// </summary>
             const string tagsPattern = "<[^<]+?>";
             readonly string _source;
-            readonly DateTime _time;
+            public readonly DateTime _time;
             readonly string _report;
 
             private string DoStripTags(bool stripTags) {
@@ -227,6 +231,11 @@ namespace ZensaRia {
                     if ( disposing ) {
                         if ( _dispatcher != null ) _dispatcher.Dispose();
                         _dispatcher = null;
+                        // Closes the day's stream and mutex once no report is being written.
+                        lock ( _reportList ) {
+                            disposed = true;
+                            Clear();
+                        }
                     }
                 }
             }

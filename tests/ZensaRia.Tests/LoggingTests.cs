@@ -62,6 +62,22 @@ namespace ZensaRia.Tests {
         }
 
         [Fact]
+        public void FailedReportLeavesDispatcherFree() {
+            using ( Logging failing = new Logging() )
+            using ( Logging logging = new Logging() ) {
+                failing.Enable = true;
+                failing.BaseFile = Path.Combine(_dir, "failing.log");
+                logging.Enable = true;
+                logging.BaseFile = Path.Combine(_dir, "play.log");
+                // Stripping tags from a null report throws, so its write fails.
+                failing.AddReport(_time, "src", null);
+                logging.AddReport(_time, "src", "two");
+                Assert.Equal(new[] { "2020_01_02|10:20:30.40|src|two" },
+                             WaitForLines(Path.Combine(_dir, "play_2020_01_02.log"), 1));
+            }
+        }
+
+        [Fact]
         public void WritesNothingWhileDisabled() {
             using ( Logging logging = new Logging() ) {
                 logging.BaseFile = Path.Combine(_dir, "play.log");
