@@ -266,19 +266,22 @@ namespace ZensaRia {
                             }
                             else if ( reader.Name == "mark" ) {
                                 string name = string.Empty;
+                                string duration = null;
 
                                 for ( int i = 0; i < reader.AttributeCount; ++i ) {
                                     reader.MoveToAttribute(i);
                                     if ( reader.Name == "name" ) {
                                         name = reader.Value;
                                     }
-                                    else if ( reader.Name == "duration" && _startTime >= 0 && !string.IsNullOrEmpty(name) ) {
-                                        DoubleConverter dc = new DoubleConverter();
-                                        double markerTime = (double)dc.ConvertFromInvariantString(reader.Value);
-                                        _markersDict.Add(name, markerTime);
-                                        // A second duration needs a name of its own.
-                                        name = string.Empty;
+                                    else if ( reader.Name == "duration" ) {
+                                        duration = reader.Value;
                                     }
+                                }
+                                if ( duration != null && _startTime >= 0 && !string.IsNullOrEmpty(name) ) {
+                                    DoubleConverter dc = new DoubleConverter();
+                                    double markerTime = (double)dc.ConvertFromInvariantString(duration);
+                                    // A later mark of the same name replaces the earlier one.
+                                    _markersDict[name] = markerTime;
                                 }
                                 reader.MoveToElement();
                             }
